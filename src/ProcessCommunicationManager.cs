@@ -611,7 +611,13 @@ namespace ProcessCommunication
             }
 
             if (stop)
+            {
                 Deinitialize();
+                // Waits for the threads to end, so a restart does not revive them beside new ones
+                // that share their fields.
+                _inputThread?.Join();
+                _outputThread?.Join();
+            }
 
             return restartQueue;
         }
