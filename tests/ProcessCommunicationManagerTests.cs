@@ -12,7 +12,7 @@ namespace ProcessCommunication.Tests
 {
     public class ProcessCommunicationManagerTests
     {
-        static Result ReplyWithLength(ProcessCommunicationManager manager, MessageToClient message)
+        static Result ReplyWithLength(MessageToClient message)
         {
             message.data = JsonConvert.SerializeObject(JsonConvert.DeserializeObject<string>(message.data).Length);
             return Result.returnCallbackNow;
@@ -43,7 +43,7 @@ namespace ProcessCommunication.Tests
             var output = ManagerPair.CaptureConsole(() =>
             {
                 string pingReply = null;
-                using (var pair = new ManagerPair((manager, message) => { handled.Add(message); return ReplyWithLength(manager, message); }))
+                using (var pair = new ManagerPair(message => { handled.Add(message); return ReplyWithLength(message); }))
                 {
                     pair.application.SendMessage<string, int>(1, "abc");
                     Assert.True(pair.TickUntil(() => handled.Count == 1));
@@ -60,7 +60,7 @@ namespace ProcessCommunication.Tests
         {
             MessageToClient kept = null;
             var replies = new List<int>();
-            using (var pair = new ManagerPair((manager, message) => { kept = message; return Result.returnCallbackLaterAndDontAutoProcess; }))
+            using (var pair = new ManagerPair(message => { kept = message; return Result.returnCallbackLaterAndDontAutoProcess; }))
             {
                 pair.application.SendMessage<string, int>(1, "abc", replies.Add);
                 Assert.True(pair.TickUntil(() => kept != null));
@@ -79,7 +79,7 @@ namespace ProcessCommunication.Tests
         {
             int calls = 0;
             var replies = new List<int>();
-            using (var pair = new ManagerPair((manager, message) => ++calls < 3 ? Result.returnCallbackLaterAndKeepAutoProcessing : ReplyWithLength(manager, message)))
+            using (var pair = new ManagerPair(message => ++calls < 3 ? Result.returnCallbackLaterAndKeepAutoProcessing : ReplyWithLength(message)))
             {
                 pair.application.SendMessage<string, int>(1, "abcd", replies.Add);
                 Assert.True(pair.TickUntil(() => replies.Count > 0));
@@ -94,7 +94,7 @@ namespace ProcessCommunication.Tests
         {
             int calls = 0;
             string pingReply = null, droppedReply = null;
-            using (var pair = new ManagerPair((manager, message) => { ++calls; return Result.returnCallbackNow; }))
+            using (var pair = new ManagerPair(message => { ++calls; return Result.returnCallbackNow; }))
             {
                 pair.application.SendMessage<string, string>(-2, "dropped", reply => droppedReply = reply);
                 pair.application.SendMessage<string, string>(-1, "ping", reply => pingReply = reply);
@@ -127,7 +127,7 @@ namespace ProcessCommunication.Tests
             };
             try
             {
-                using (var pair = new ManagerPair((manager, message) => ++calls == 1 ? Result.returnCallbackLaterAndDontAutoProcess : ReplyWithLength(manager, message), reopen))
+                using (var pair = new ManagerPair(message => ++calls == 1 ? Result.returnCallbackLaterAndDontAutoProcess : ReplyWithLength(message), reopen))
                 {
                     pair.application.SendMessage<string, int>(1, "abc", replies.Add);
                     Assert.True(pair.TickUntil(() => calls == 1));
@@ -165,7 +165,7 @@ namespace ProcessCommunication.Tests
         public void RestartDataPutsUnansweredBeforeQueuedAndIsSentFirst()
         {
             var handledIds = new List<int>();
-            using (var pair = new ManagerPair((manager, message) => { handledIds.Add(message.messageId); return Result.returnCallbackLaterAndDontAutoProcess; }))
+            using (var pair = new ManagerPair(message => { handledIds.Add(message.messageId); return Result.returnCallbackLaterAndDontAutoProcess; }))
             {
                 pair.application.SendMessage<string, int>(1, "unanswered", reply => { });
                 Assert.True(pair.TickUntil(() => handledIds.Count == 1));
