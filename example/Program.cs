@@ -44,7 +44,7 @@ namespace Example
     /// </summary>
     class UtilityProgram : MarshalByRefObject
     {
-        ProcessCommunicationManager _manager = new ProcessCommunicationManager();
+        readonly ProcessCommunicationManager _manager = new ProcessCommunicationManager();
 
         public void Initialize()
         {

@@ -87,6 +87,7 @@ namespace ProcessCommunication.Tests
             utility.StopRunning();
         }
     }
+
     /// <summary>
     /// The utility side's manager, made in the utility AppDomain.
     /// </summary>
