@@ -44,10 +44,10 @@ namespace ProcessCommunication
         MemoryMappedFile _outputMappedFile;
 
         /// <summary>
-        /// Static, so every instance in the process shares the last opened mutexes.
+        /// Handles to the named mutexes of this instance's own two mapped files.
         /// </summary>
-        static Mutex _inputMutex;
-        static Mutex _outputMutex;
+        Mutex _inputMutex;
+        Mutex _outputMutex;
 
         Settings _settings;
 
@@ -104,6 +104,7 @@ namespace ProcessCommunication
             _debugMode = debugMode;
 
             var inputMutexName = settings.inputMappedFileName + "_mutex";
+            _inputMutex?.Dispose();
             // Opening first lets both processes share one named mutex whichever side starts first.
             if (!Mutex.TryOpenExisting(inputMutexName, out _inputMutex))
             {
@@ -111,6 +112,7 @@ namespace ProcessCommunication
             }
 
             var outputMutexName = settings.outputMappedFileName + "_mutex";
+            _outputMutex?.Dispose();
             if (!Mutex.TryOpenExisting(outputMutexName, out _outputMutex))
             {
                 _outputMutex = new Mutex(false, outputMutexName);
@@ -121,10 +123,10 @@ namespace ProcessCommunication
                 _targetProcess = GetTargetProcess();
             }
 
-            // Both sides map 65535 bytes, enough for the 2-byte length prefix plus the largest
-            // payload WriteString allows.
-            _inputMappedFile = MemoryMappedFile.CreateOrOpen(settings.inputMappedFileName, 65535);
-            _outputMappedFile = MemoryMappedFile.CreateOrOpen(settings.outputMappedFileName, 65535);
+            // Both sides map enough for the 2-byte length prefix plus the largest payload
+            // WriteString allows.
+            _inputMappedFile = MemoryMappedFile.CreateOrOpen(settings.inputMappedFileName, UInt16.MaxValue + 2);
+            _outputMappedFile = MemoryMappedFile.CreateOrOpen(settings.outputMappedFileName, UInt16.MaxValue + 2);
 
             // Messages carried over from a restart are queued ahead of anything sent afterwards.
             if (messagesToSend != null)

@@ -14,23 +14,18 @@ namespace ProcessCommunication.Tests
     /// </summary>
     class ManagerPair : IDisposable
     {
-        // The utility sides live in an AppDomain of their own, which keeps its own static mutexes as
-        // a process would: with one set for both sides, a side could read a slot while the other
-        // is writing it.
-        static readonly AppDomain utilityDomain = AppDomain.CreateDomain("utility", null, AppDomain.CurrentDomain.SetupInformation);
-
         public readonly ProcessCommunicationManager application = new ProcessCommunicationManager();
-        public readonly UtilitySide utility = (UtilitySide)utilityDomain.CreateInstanceAndUnwrap(typeof(UtilitySide).Assembly.FullName, typeof(UtilitySide).FullName);
+        public readonly ProcessCommunicationManager utility = new ProcessCommunicationManager();
         public readonly ProcessCommunicationManager.Settings applicationSettings;
         public readonly string toUtility = "test_" + Guid.NewGuid().ToString("N");
 
-        public ManagerPair(Func<MessageToClient, ProcessCommunicationManager.MessageProcessResult> utilityHandler, Action<ProcessCommunicationManager.Settings> configureApplication = null, bool startUtility = true)
+        public ManagerPair(Func<ProcessCommunicationManager, MessageToClient, ProcessCommunicationManager.MessageProcessResult> utilityHandler, Action<ProcessCommunicationManager.Settings> configureApplication = null, bool startUtility = true)
         {
             var toApplication = toUtility + "_back";
             applicationSettings = new ProcessCommunicationManager.Settings { inputMappedFileName = toApplication, outputMappedFileName = toUtility };
             configureApplication?.Invoke(applicationSettings);
             application.Initialize("application", applicationSettings, (manager, message) => ProcessCommunicationManager.MessageProcessResult.returnCallbackNow, new ConsoleLogger(), false);
-            utility.Initialize(new ProcessCommunicationManager.Settings { inputMappedFileName = toUtility, outputMappedFileName = toApplication }, new Handler(utilityHandler));
+            utility.Initialize("utility", new ProcessCommunicationManager.Settings { inputMappedFileName = toUtility, outputMappedFileName = toApplication }, utilityHandler, new NullLogger(), false);
             application.StartRunning();
             if (startUtility)
             {
@@ -85,66 +80,6 @@ namespace ProcessCommunication.Tests
         {
             application.StopRunning();
             utility.StopRunning();
-        }
-    }
-
-    /// <summary>
-    /// The utility side's manager, made in the utility AppDomain.
-    /// </summary>
-    class UtilitySide : MarshalByRefObject
-    {
-        readonly ProcessCommunicationManager _manager = new ProcessCommunicationManager();
-
-        public void Initialize(ProcessCommunicationManager.Settings settings, Handler handler)
-        {
-            _manager.Initialize("utility", settings, (manager, message) =>
-            {
-                string data;
-                var result = handler.Handle(message, out data);
-                message.data = data;
-                return result;
-            }, new NullLogger(), false);
-        }
-
-        public void StartRunning()
-        {
-            _manager.StartRunning();
-        }
-
-        public void Tick()
-        {
-            _manager.Tick();
-        }
-
-        public void StopRunning()
-        {
-            _manager.StopRunning();
-        }
-
-        public void AddCallbackToTheSendingQueue(MessageToClient message)
-        {
-            _manager.AddCallbackToTheSendingQueue(message);
-        }
-    }
-
-    /// <summary>
-    /// Runs a test's handler in the test's AppDomain on a copy of the message, and hands back the
-    /// data it set.
-    /// </summary>
-    class Handler : MarshalByRefObject
-    {
-        readonly Func<MessageToClient, ProcessCommunicationManager.MessageProcessResult> _handle;
-
-        public Handler(Func<MessageToClient, ProcessCommunicationManager.MessageProcessResult> handle)
-        {
-            _handle = handle;
-        }
-
-        public ProcessCommunicationManager.MessageProcessResult Handle(MessageToClient message, out string data)
-        {
-            var result = _handle(message);
-            data = message.data;
-            return result;
         }
     }
 }

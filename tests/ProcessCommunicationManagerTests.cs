@@ -12,7 +12,7 @@ namespace ProcessCommunication.Tests
 {
     public class ProcessCommunicationManagerTests
     {
-        static Result ReplyWithLength(MessageToClient message)
+        static Result ReplyWithLength(ProcessCommunicationManager manager, MessageToClient message)
         {
             message.data = JsonConvert.SerializeObject(JsonConvert.DeserializeObject<string>(message.data).Length);
             return Result.returnCallbackNow;
@@ -37,13 +37,28 @@ namespace ProcessCommunication.Tests
         }
 
         [Fact]
+        public void EachSideGuardsItsSlotWithTheMutexOfItsOwnMapName()
+        {
+            // The utility side, initialized after the application, uses other map names.
+            using (var pair = new ManagerPair(ReplyWithLength, null, false))
+            using (var slotMutex = Mutex.OpenExisting(pair.toUtility + "_mutex"))
+            {
+                slotMutex.WaitOne();
+                pair.application.SendMessage<string, int>(1, "guarded");
+                Assert.False(pair.TickUntil(pair.UtilitySlotHasData, 30));
+                slotMutex.ReleaseMutex();
+                Assert.True(pair.TickUntil(pair.UtilitySlotHasData));
+            }
+        }
+
+        [Fact]
         public void RequestWithoutCallbackIsHandledAndNotAnswered()
         {
             var handled = new List<MessageToClient>();
             var output = ManagerPair.CaptureConsole(() =>
             {
                 string pingReply = null;
-                using (var pair = new ManagerPair(message => { handled.Add(message); return ReplyWithLength(message); }))
+                using (var pair = new ManagerPair((manager, message) => { handled.Add(message); return ReplyWithLength(manager, message); }))
                 {
                     pair.application.SendMessage<string, int>(1, "abc");
                     Assert.True(pair.TickUntil(() => handled.Count == 1));
@@ -60,7 +75,7 @@ namespace ProcessCommunication.Tests
         {
             MessageToClient kept = null;
             var replies = new List<int>();
-            using (var pair = new ManagerPair(message => { kept = message; return Result.returnCallbackLaterAndDontAutoProcess; }))
+            using (var pair = new ManagerPair((manager, message) => { kept = message; return Result.returnCallbackLaterAndDontAutoProcess; }))
             {
                 pair.application.SendMessage<string, int>(1, "abc", replies.Add);
                 Assert.True(pair.TickUntil(() => kept != null));
@@ -79,7 +94,7 @@ namespace ProcessCommunication.Tests
         {
             int calls = 0;
             var replies = new List<int>();
-            using (var pair = new ManagerPair(message => ++calls < 3 ? Result.returnCallbackLaterAndKeepAutoProcessing : ReplyWithLength(message)))
+            using (var pair = new ManagerPair((manager, message) => ++calls < 3 ? Result.returnCallbackLaterAndKeepAutoProcessing : ReplyWithLength(manager, message)))
             {
                 pair.application.SendMessage<string, int>(1, "abcd", replies.Add);
                 Assert.True(pair.TickUntil(() => replies.Count > 0));
@@ -94,7 +109,7 @@ namespace ProcessCommunication.Tests
         {
             int calls = 0;
             string pingReply = null, droppedReply = null;
-            using (var pair = new ManagerPair(message => { ++calls; return Result.returnCallbackNow; }))
+            using (var pair = new ManagerPair((manager, message) => { ++calls; return Result.returnCallbackNow; }))
             {
                 pair.application.SendMessage<string, string>(-2, "dropped", reply => droppedReply = reply);
                 pair.application.SendMessage<string, string>(-1, "ping", reply => pingReply = reply);
@@ -127,7 +142,7 @@ namespace ProcessCommunication.Tests
             };
             try
             {
-                using (var pair = new ManagerPair(message => ++calls == 1 ? Result.returnCallbackLaterAndDontAutoProcess : ReplyWithLength(message), reopen))
+                using (var pair = new ManagerPair((manager, message) => ++calls == 1 ? Result.returnCallbackLaterAndDontAutoProcess : ReplyWithLength(manager, message), reopen))
                 {
                     pair.application.SendMessage<string, int>(1, "abc", replies.Add);
                     Assert.True(pair.TickUntil(() => calls == 1));
@@ -165,7 +180,7 @@ namespace ProcessCommunication.Tests
         public void RestartDataPutsUnansweredBeforeQueuedAndIsSentFirst()
         {
             var handledIds = new List<int>();
-            using (var pair = new ManagerPair(message => { handledIds.Add(message.messageId); return Result.returnCallbackLaterAndDontAutoProcess; }))
+            using (var pair = new ManagerPair((manager, message) => { handledIds.Add(message.messageId); return Result.returnCallbackLaterAndDontAutoProcess; }))
             {
                 pair.application.SendMessage<string, int>(1, "unanswered", reply => { });
                 Assert.True(pair.TickUntil(() => handledIds.Count == 1));
@@ -181,6 +196,24 @@ namespace ProcessCommunication.Tests
                 pair.application.StartRunning();
                 Assert.True(pair.TickUntil(() => handledIds.Count == 4));
                 Assert.Equal(new[] { 1, 1, 2, 3 }, handledIds);
+            }
+        }
+
+        [Fact]
+        public void RestartStopsTheOldThreadsSoARequestWaitingForTheSlotIsSentOnce()
+        {
+            var handled = new List<string>();
+            using (var pair = new ManagerPair((manager, message) => { handled.Add(message.data); return ReplyWithLength(manager, message); }, null, false))
+            {
+                pair.application.SendMessage<string, int>(1, "in the slot", reply => { });
+                Assert.True(pair.TickUntil(pair.UtilitySlotHasData));
+                pair.application.SendMessage<string, int>(1, "waiting", reply => { });
+                Thread.Sleep(100);
+
+                pair.application.RestartAndResendMessages();
+                pair.utility.StartRunning();
+                pair.TickUntil(() => false, 50);
+                Assert.Single(handled, "\"waiting\"");
             }
         }
 
