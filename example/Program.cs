@@ -1,7 +1,5 @@
 // Both sides of the channel live in this one process because Mono keeps named memory-mapped
 // files inside one process; on Windows the application and its utility program are two processes.
-// The utility side runs in an AppDomain of its own, which keeps its own static mutexes as a process
-// would: with one set for both sides, a side could read a slot while the other is writing it.
 using Newtonsoft.Json;
 using ProcessCommunication;
 using System;
@@ -14,9 +12,9 @@ namespace Example
         static void Main(string[] args)
         {
             var application = new ProcessCommunicationManager();
-            var utility = (UtilityProgram)AppDomain.CreateDomain("utility").CreateInstanceAndUnwrap(typeof(UtilityProgram).Assembly.FullName, typeof(UtilityProgram).FullName);
+            var utility = new ProcessCommunicationManager();
             application.Initialize("application", new ProcessCommunicationManager.Settings { inputMappedFileName = "example_to_application", outputMappedFileName = "example_to_utility" }, (manager, message) => ProcessCommunicationManager.MessageProcessResult.returnCallbackNow, new NullLogger(), false);
-            utility.Initialize();
+            utility.Initialize("utility", new ProcessCommunicationManager.Settings { inputMappedFileName = "example_to_utility", outputMappedFileName = "example_to_application" }, AnswerInUpperCase, new NullLogger(), false);
             application.StartRunning();
             utility.StartRunning();
 
@@ -36,34 +34,6 @@ namespace Example
 
             application.StopRunning();
             utility.StopRunning();
-        }
-    }
-
-    /// <summary>
-    /// The utility program's side, which answers each request with its text in upper case.
-    /// </summary>
-    class UtilityProgram : MarshalByRefObject
-    {
-        readonly ProcessCommunicationManager _manager = new ProcessCommunicationManager();
-
-        public void Initialize()
-        {
-            _manager.Initialize("utility", new ProcessCommunicationManager.Settings { inputMappedFileName = "example_to_utility", outputMappedFileName = "example_to_application" }, AnswerInUpperCase, new NullLogger(), false);
-        }
-
-        public void StartRunning()
-        {
-            _manager.StartRunning();
-        }
-
-        public void Tick()
-        {
-            _manager.Tick();
-        }
-
-        public void StopRunning()
-        {
-            _manager.StopRunning();
         }
 
         static ProcessCommunicationManager.MessageProcessResult AnswerInUpperCase(ProcessCommunicationManager manager, MessageToClient message)
