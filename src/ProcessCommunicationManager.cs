@@ -683,11 +683,9 @@ namespace ProcessCommunication
 
         public string ReadString()
         {
-            int len = 0;
-
             // Reads from the current position, so callers must place the stream at the length
             // prefix first.
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
             ioStream.Read(inBuffer, 0, len);
@@ -697,12 +695,10 @@ namespace ProcessCommunication
 
         public void BeginRead(Action<string> onComplete)
         {
-            int len = 0;
-
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
-            var ar = ioStream.BeginRead(inBuffer, 0, len, (asyncResult) =>
+            ioStream.BeginRead(inBuffer, 0, len, (asyncResult) =>
             {
                 ioStream.EndRead(asyncResult);
                 var str = streamEncoding.GetString(inBuffer);
@@ -719,7 +715,7 @@ namespace ProcessCommunication
             // value still counts the full length.
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
