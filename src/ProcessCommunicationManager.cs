@@ -442,7 +442,7 @@ namespace ProcessCommunication
                 message.guid = Guid.NewGuid();
                 // Reads message.data when run, by which time ProcessInput has replaced it with the
                 // reply payload.
-                message.onAnswerCallback = new Action(() => onAnswerCallback(JsonConvert.DeserializeObject<CallbackDataType>(message.data)));
+                message.onAnswerCallback = () => onAnswerCallback(JsonConvert.DeserializeObject<CallbackDataType>(message.data));
             }
 
             AddMessageToOutputQueue(message);
