@@ -371,7 +371,7 @@ namespace ProcessCommunication
             finally
             {
                 // Releasing a mutex this thread does not own throws, which is ignored here.
-                try { _inputMutex.ReleaseMutex(); } catch (Exception e) { }
+                try { _inputMutex.ReleaseMutex(); } catch { }
             }
 
             _inputThread = null;
@@ -423,7 +423,7 @@ namespace ProcessCommunication
             }
             finally
             {
-                try { _inputMutex.ReleaseMutex(); } catch (Exception e) { }
+                try { _inputMutex.ReleaseMutex(); } catch { }
             }
             _outputThread = null;
         }
@@ -503,7 +503,7 @@ namespace ProcessCommunication
                 // still open.
                 targetProcessWasntOpen = _targetProcess == null || _targetProcess.HasExited;
             }
-            catch (Exception e) { }
+            catch { }
 
             if (targetProcessWasntOpen)
             {
